@@ -58,7 +58,7 @@ partial class PackProps : IDisposable
         (mbOpenedReadOnly != bReadOnly) ||
         (!mbOpen))
       {
-        Debug.Assert(moPath != null);
+        Debug.Assert(vsPath != null);
         moPath = vsPath;
         // Any previous package is closed and disposed before the new one is opened, so two handles
         // to the same file are never held at once.
@@ -109,7 +109,7 @@ partial class PackProps : IDisposable
       Debug.Unindent();
       return -2147220981;
     }
-    catch (FileFormatException ex)
+    catch (SystemException ex) when ((ex is FileFormatException) || (ex is InvalidDataException))
     {
       mbZeroLength = true;
       if (moPackage != null)
