@@ -408,7 +408,7 @@ partial class PackProps : IDisposable
       PackageRelationshipCollection vPackageRelationshipCollection;
       PackagePart vDocumentPart;
       vsFilterRelCore = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
-      string vsRelAttr = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+      string vsRelAttr = "http://schemas.openxmlformats.org/package/2006/relationships";
       vPackageRelationshipCollection = moPackage.GetRelationshipsByType(vsFilterRelCore);
       vDocumentPart = null;
       vUri = new Uri("/", UriKind.Relative);
@@ -453,7 +453,7 @@ partial class PackProps : IDisposable
                   XmlDocument vDoc;
                   Uri vNewUri;
                   Uri vUri1;
-                  vUri1 = PackUriHelper.ResolvePartUri(vDocumentPart.Uri, vRel.SourceUri);
+                  vUri1 = PackUriHelper.GetRelationshipPartUri(vDocumentPart.Uri);
                   vRelPart = moPackage.GetPart(vUri1);
 
                   // Each new path must be an absolute URI or file path, otherwise the Uri
@@ -461,8 +461,15 @@ partial class PackProps : IDisposable
                   vNewUri = new Uri(vsPath, UriKind.Absolute);
 
                   vDoc = new XmlDocument();
-                  vDoc.Load(vRelPart.GetStream());
-                  vDoc.Attributes["Target"].Value = vNewUri.ToString();
+                  using (Stream vStream = vRelPart.GetStream(FileMode.Open, FileAccess.Read))
+                  {
+                    vDoc.Load(vStream);
+                  }
+                  ((XmlElement)vDoc.SelectSingleNode("/r:Relationships/r:Relationship[@Id='" + vRel.Id + "']", vXmlNSManager)).SetAttribute("Target", vNewUri.ToString());
+                  using (Stream vStream = vRelPart.GetStream(FileMode.Create, FileAccess.Write))
+                  {
+                    vDoc.Save(vStream);
+                  }
                 }
               }
             }
