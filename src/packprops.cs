@@ -30,8 +30,7 @@ partial class PackProps : IDisposable
 
   private void mvReleasePackage()
   {
-    if ((moPackage != null) &&
-      mbOpen)
+    if (moPackage != null)
     {
       mhClose();
     }
@@ -358,7 +357,7 @@ partial class PackProps : IDisposable
           vRel = vEnumerator.Current;
           // Only external targets with a file URI are reported; web links and parts inside the
           // package are skipped.
-          if ((vRel.TargetMode == TargetMode.External) && (vRel.TargetUri.IsFile))
+          if ((vRel.TargetMode == TargetMode.External) && (vRel.TargetUri.IsAbsoluteUri) && (vRel.TargetUri.IsFile))
           {
             roPaths.Add(vRel.TargetUri.LocalPath);
             roIds.Add(vRel.Id);
@@ -437,7 +436,7 @@ partial class PackProps : IDisposable
           while (vEnumerator2.MoveNext())
           {
             vRel = vEnumerator2.Current;
-            if ((vRel.TargetMode == TargetMode.External) && (vRel.TargetUri.IsFile))
+            if ((vRel.TargetMode == TargetMode.External) && (vRel.TargetUri.IsAbsoluteUri) && (vRel.TargetUri.IsFile))
             {
               int vLoop = 0;
               int vCount = roPaths.Count;

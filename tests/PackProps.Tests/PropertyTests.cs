@@ -46,13 +46,17 @@ public class OpenTests
   [Fact]
   public void SignatureMustVerify()
   {
+    string tampered = SignedDocx(true);
     using (PackProps props = new PackProps())
     {
       Assert.Equal(0, Caller.Open(props, SignedDocx(false), true));
       Assert.Equal("Report", Caller.Get(props, "Core", "Title"));
       object value;
-      Assert.Equal(262716, Caller.Open(props, SignedDocx(true), true));
+      Assert.Equal(262716, Caller.Open(props, tampered, true));
       Assert.Equal(-2147467259, Caller.Get(props, "Core", "Title", out value));
+    }
+    using (File.Open(tampered, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+    {
     }
   }
 
