@@ -35,7 +35,6 @@ class XPathStringCompareExtFunction : IXsltContextFunction
     bool vbIgnoreCase; 
     vbIgnoreCase = Convert.ToBoolean(poArgs[2]);
     int retVal = string.Compare(vsNewVal, vsOldVal, vbIgnoreCase);
-    GC.KeepAlive(this);
     return retVal;
   }
 

@@ -130,7 +130,6 @@ partial class PackProps : IDisposable
       Debug.Unindent();
       return -2147467259;
     }
-    GC.KeepAlive(this);
     return 0;
   }
 
@@ -163,7 +162,6 @@ partial class PackProps : IDisposable
       Debug.Unindent();
       return -2147467259;
     }
-    GC.KeepAlive(this);
     return 0;
   }
 
@@ -196,7 +194,6 @@ partial class PackProps : IDisposable
       Debug.Unindent();
       return -2147467259;
     }
-    GC.KeepAlive(this);
     return 0;
   }
 
@@ -232,7 +229,6 @@ partial class PackProps : IDisposable
           return mhGetCustomOrAppPropVal(bsAttribName, poValue, false);
         }
 
-        GC.KeepAlive(this);
         return 0;
       }
       catch (IOException ex)
@@ -285,7 +281,6 @@ partial class PackProps : IDisposable
           return mhSetCustomOrAppPropVal(bsAttribName, roValue, true);
         }
 
-        GC.KeepAlive(this);
         return 0;
       }
       catch (IOException ex)
@@ -385,7 +380,6 @@ partial class PackProps : IDisposable
       Debug.Unindent();
       return -2147467259;
     }
-    GC.KeepAlive(this);
     return 0;
   }
 
@@ -475,7 +469,6 @@ partial class PackProps : IDisposable
           }
         }
 
-        GC.KeepAlive(this);
         return 0;
       }
     }
@@ -522,7 +515,6 @@ partial class PackProps : IDisposable
       }
       oDate = vNewDate;
     }
-    GC.KeepAlive(this);
     return vParseSuccess;
   }
   
@@ -539,6 +531,5 @@ partial class PackProps : IDisposable
   {
     this.Dispose(true);
     GC.SuppressFinalize(this);
-    GC.KeepAlive(this);
   }
 }

@@ -31,7 +31,6 @@ partial class PackProps
     {
       mvToVariant(vProperty.GetValue(moPackage.PackageProperties), poValue);
     }
-    GC.KeepAlive(this);
     return 0;
   }
 
@@ -72,7 +71,6 @@ partial class PackProps
     // Without DoNotWrapExceptions the read-only package's IOException would arrive wrapped in a
     // TargetInvocationException, which the callers' catch blocks do not take.
     vProperty.SetValue(moPackage.PackageProperties, vValue, BindingFlags.DoNotWrapExceptions, null, null, null);
-    GC.KeepAlive(this);
     return 0;
   }
 
@@ -129,7 +127,6 @@ partial class PackProps
         mvToVariant(vValue.InnerText, poValue);
         break;
     }
-    GC.KeepAlive(this);
     return 0;
   }
 
@@ -187,7 +184,6 @@ partial class PackProps
     {
       vDoc.Save(vStream);
     }
-    GC.KeepAlive(this);
     return 0;
   }
 

@@ -75,8 +75,6 @@ namespace ModuleRuntime
             // The nested exception is kept under its own key because the base Exception
             // serialization does not store it.
             this.NestedException = (Exception)info.GetValue("NestedException", typeof(System.Exception));
-            GC.KeepAlive(this);
-            return;
         }
 
         /// <summary>
@@ -87,7 +85,6 @@ namespace ModuleRuntime
             : base(message, innerException)
         {
             this.NestedException = nestedException;
-            return;
         }
 
         public Exception NestedException
@@ -99,7 +96,6 @@ namespace ModuleRuntime
             set
             {
                 this.m_NestedException = value;
-                return;
             }
         }
 
@@ -132,7 +128,6 @@ namespace ModuleRuntime
             }
 
             string result = String.Format(formatString, GetType(), (Message != null) ? Message : String.Empty, (vInnerStack != null) ? vInnerStack : String.Empty, (vNestedStack != null) ? vNestedStack : String.Empty);
-            GC.KeepAlive(this);
             return result;
         }
 
@@ -148,9 +143,6 @@ namespace ModuleRuntime
 
             // Must use the same key that the deserialization constructor reads.
             info.AddValue("NestedException", this.NestedException, typeof(Exception));
-            
-            GC.KeepAlive(this);
-            return;
         }
     }
 }
