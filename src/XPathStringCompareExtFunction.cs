@@ -34,8 +34,7 @@ class XPathStringCompareExtFunction : IXsltContextFunction
     vsOldVal = poArgs[1].ToString();
     bool vbIgnoreCase; 
     vbIgnoreCase = Convert.ToBoolean(poArgs[2]);
-    int retVal = string.Compare(vsNewVal, vsOldVal, vbIgnoreCase);
-    return retVal;
+    return string.Compare(vsNewVal, vsOldVal, vbIgnoreCase);
   }
 
   public virtual int Minargs

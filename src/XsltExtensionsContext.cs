@@ -23,16 +23,13 @@ class XsltExtensionsContext : XsltContext
     if ((string.Equals(poPrefix, "epdm")) && (string.Equals(poName, "string-compare-ext")))
     {
       XPathResultType[] vpArgTypes;
-      XPathStringCompareExtFunction retVal = null;
       vpArgTypes = new XPathResultType[3];
       vpArgTypes[0] = XPathResultType.String;
       vpArgTypes[1] = XPathResultType.String;
       vpArgTypes[2] = XPathResultType.Boolean;
       int vlen = vpArgTypes.Length;
 
-      retVal = new XPathStringCompareExtFunction(poName, vlen, vlen, vpArgTypes, XPathResultType.Number);
-
-      return retVal;
+      return new XPathStringCompareExtFunction(poName, vlen, vlen, vpArgTypes, XPathResultType.Number);
     }
     return null;
   }

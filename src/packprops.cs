@@ -171,10 +171,7 @@ partial class PackProps : IDisposable
     {
       if (moPackage != null)
       {
-        Package vPackage;
-
-        vPackage = moPackage;
-        vPackage.Flush();
+        moPackage.Flush();
         mhClose();
       }
     }
@@ -368,7 +365,7 @@ partial class PackProps : IDisposable
       Debug.Unindent();
       return -2147220981;
     }
-    catch (FormatException ex)
+    catch (FormatException)
     {
       return 0;
     }
@@ -418,9 +415,8 @@ partial class PackProps : IDisposable
       {
         return -2147467259;
       }
-      XmlNameTable empty = new NameTable();
       XmlNamespaceManager vXmlNSManager;
-      vXmlNSManager = new XmlNamespaceManager(empty);
+      vXmlNSManager = new XmlNamespaceManager(new NameTable());
       vXmlNSManager.AddNamespace("r", vsRelAttr);
       string vsFilterRelDocument = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/oleObject";
       PackageRelationshipCollection vPackageRelationshipCollectionDoc = vDocumentPart.GetRelationshipsByType(vsFilterRelDocument);
@@ -445,9 +441,7 @@ partial class PackProps : IDisposable
                   PackagePart vRelPart;
                   XmlDocument vDoc;
                   Uri vNewUri;
-                  Uri vUri1;
-                  vUri1 = PackUriHelper.GetRelationshipPartUri(vDocumentPart.Uri);
-                  vRelPart = moPackage.GetPart(vUri1);
+                  vRelPart = moPackage.GetPart(PackUriHelper.GetRelationshipPartUri(vDocumentPart.Uri));
 
                   // Each new path must be an absolute URI or file path, otherwise the Uri
                   // constructor throws.
@@ -498,7 +492,6 @@ partial class PackProps : IDisposable
   private bool mvAdjustDate(string oStringVal, ref DateTime oDate)
   {
     DateTime vNewDate;
-    vNewDate = new DateTime();
     bool vParseSuccess = DateTime.TryParse(oStringVal, out vNewDate);
     if (vParseSuccess)
     {

@@ -127,8 +127,7 @@ namespace ModuleRuntime
                 vNestedStack = String.Empty;
             }
 
-            string result = String.Format(formatString, GetType(), (Message != null) ? Message : String.Empty, (vInnerStack != null) ? vInnerStack : String.Empty, (vNestedStack != null) ? vNestedStack : String.Empty);
-            return result;
+            return String.Format(formatString, GetType(), (Message != null) ? Message : String.Empty, (vInnerStack != null) ? vInnerStack : String.Empty, (vNestedStack != null) ? vNestedStack : String.Empty);
         }
 
         /// <summary>
