@@ -315,12 +315,12 @@ partial class PackProps : IDisposable
       IEnumerator<PackageRelationship> vEnumerator;
       PackageRelationship vRel;
       Uri vUri;
-      string vsFilterRelCore;
+      string vsFilterRelOfficeDocument;
       PackageRelationshipCollection vPackageRelationshipCollection;
       PackagePart vDocumentPart;
 
-      vsFilterRelCore = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
-      vPackageRelationshipCollection = moPackage.GetRelationshipsByType(vsFilterRelCore);
+      vsFilterRelOfficeDocument = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
+      vPackageRelationshipCollection = moPackage.GetRelationshipsByType(vsFilterRelOfficeDocument);
       vDocumentPart = null;
       // Package-level relationship targets are resolved against the package root.
       vUri = new Uri("/", UriKind.Relative);
@@ -340,8 +340,8 @@ partial class PackProps : IDisposable
         return -2147467259;
       }
 
-      string vsFilterRelDocument = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/oleObject";
-      PackageRelationshipCollection vPackageRelationshipCollectionDoc = vDocumentPart.GetRelationshipsByType(vsFilterRelDocument);
+      string vsFilterRelOleObject = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/oleObject";
+      PackageRelationshipCollection vPackageRelationshipCollectionDoc = vDocumentPart.GetRelationshipsByType(vsFilterRelOleObject);
       using (vEnumerator = vPackageRelationshipCollectionDoc.GetEnumerator())
       {
         while (vEnumerator.MoveNext())
@@ -390,23 +390,23 @@ partial class PackProps : IDisposable
       return 1;
     try
     {
-      IEnumerator<PackageRelationship> vEnumerator1;
-      IEnumerator<PackageRelationship> vEnumerator2;
+      IEnumerator<PackageRelationship> vDocumentEnumerator;
+      IEnumerator<PackageRelationship> vOleObjectEnumerator;
       PackageRelationship vRel;
       Uri vUri;
-      string vsFilterRelCore;
+      string vsFilterRelOfficeDocument;
       PackageRelationshipCollection vPackageRelationshipCollection;
       PackagePart vDocumentPart;
-      vsFilterRelCore = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
-      string vsRelAttr = "http://schemas.openxmlformats.org/package/2006/relationships";
-      vPackageRelationshipCollection = moPackage.GetRelationshipsByType(vsFilterRelCore);
+      vsFilterRelOfficeDocument = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
+      string vsRelNamespace = "http://schemas.openxmlformats.org/package/2006/relationships";
+      vPackageRelationshipCollection = moPackage.GetRelationshipsByType(vsFilterRelOfficeDocument);
       vDocumentPart = null;
       vUri = new Uri("/", UriKind.Relative);
-      using (vEnumerator1 = vPackageRelationshipCollection.GetEnumerator())
+      using (vDocumentEnumerator = vPackageRelationshipCollection.GetEnumerator())
       {
-        if (vEnumerator1.MoveNext())
+        if (vDocumentEnumerator.MoveNext())
         {
-          vRel = vEnumerator1.Current;
+          vRel = vDocumentEnumerator.Current;
           vUri = PackUriHelper.ResolvePartUri(vUri, vRel.TargetUri);
           vDocumentPart = moPackage.GetPart(vUri);
         }
@@ -417,15 +417,15 @@ partial class PackProps : IDisposable
       }
       XmlNamespaceManager vXmlNSManager;
       vXmlNSManager = new XmlNamespaceManager(new NameTable());
-      vXmlNSManager.AddNamespace("r", vsRelAttr);
-      string vsFilterRelDocument = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/oleObject";
-      PackageRelationshipCollection vPackageRelationshipCollectionDoc = vDocumentPart.GetRelationshipsByType(vsFilterRelDocument);
+      vXmlNSManager.AddNamespace("r", vsRelNamespace);
+      string vsFilterRelOleObject = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/oleObject";
+      PackageRelationshipCollection vPackageRelationshipCollectionDoc = vDocumentPart.GetRelationshipsByType(vsFilterRelOleObject);
       {
-        using (vEnumerator2 = vPackageRelationshipCollectionDoc.GetEnumerator())
+        using (vOleObjectEnumerator = vPackageRelationshipCollectionDoc.GetEnumerator())
         {
-          while (vEnumerator2.MoveNext())
+          while (vOleObjectEnumerator.MoveNext())
           {
-            vRel = vEnumerator2.Current;
+            vRel = vOleObjectEnumerator.Current;
             if ((vRel.TargetMode == TargetMode.External) && (vRel.TargetUri.IsAbsoluteUri) && (vRel.TargetUri.IsFile))
             {
               int vLoop = 0;
